@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text;
+using ValtaRo.Extensions;
+
+namespace ValtaRo.Helpers
+{
+    static class PrintClient
+    {
+        private const int SizeBuffer = 4096;
+        private static readonly Random Rnd = new Random();
+
+        public static void ReadClient(TcpClient client, PrintServer printServer)
+        {
+            var sw1 = Stopwatch.StartNew();
+            var logger = printServer.GetLogger();
+            var settings = printServer.Settings;
+            logger.Info("Start watch PrintClient.ReadClient");
+            var idClient = Rnd.Next(100);
+            try
+            {
+                logger.Info($"Start work with PrintClient with ID = {idClient} ...");
+                printServer.DateLastClient = DateTime.Now;
+                printServer.CountCurrentClients++;
+                var buffer2 = new byte[SizeBuffer];
+                var win1251 =
+                    Encoding.GetEncoding("windows-1251");
+                if (settings.WriteByteLog)
+                {
+                    logger.Info($"ID = {idClient} (1) Start watch PrintClient.ReadClient before .GetStream().Read to document");
+                }
+                var swcs = Stopwatch.StartNew();
+                var count = client.GetStream().Read(buffer2, 0, buffer2.Length);
+                var byteArray = BrisaroPaymentExtension.TrimTailingZeros(buffer2);
+                var printDocument = new PrintDocument
+                {
+                    Type = byteArray[0],
+                    Buffer = string.Empty
+                };
+                if (count > 1)
+                {
+                    printDocument.Buffer += win1251.GetString(byteArray, 1,
+                        byteArray[count - 1] != 4 ? count - 1 : count - 2);
+                }
+                if (settings.WriteByteLog)
+                {
+                    logger.Info($"ID = {idClient} buffer(1) {count} = {BitConverter.ToString(byteArray).Replace("-", "")}");
+                }
+                swcs.Stop();
+                client.GetStream().WriteByte(4);
+                client.GetStream().Flush();
+
+                if (settings.WriteByteLog)
+                {
+                    logger.Info($"ID = {idClient} buffer(1) PrintClient.ReadClient after .GetStream().Read to document {swcs.ElapsedMilliseconds}");
+                }
+                if (settings.WriteByteLog)
+                {
+                    logger.Info($"ID = {idClient} (2) Start watch PrintClient.ReadClient before .GetStream().Read to document");
+                }
+                swcs = Stopwatch.StartNew();
+                while ((count = client.GetStream().Read(buffer2, 0, buffer2.Length)) > 0)
+                {
+                    var byteArray1 = BrisaroPaymentExtension.TrimTailingZeros(buffer2);
+                    printDocument.Buffer += win1251.GetString(byteArray1, 0,
+                        byteArray1[count - 1] != 4 ? count : count - 1);
+                    if (settings.WriteByteLog)
+                    {
+                        logger.Info($"ID = {idClient} buffer(2) {count} = {BitConverter.ToString(byteArray1).Replace("-", "")}");
+                    }
+                }
+                swcs.Stop();
+                if (settings.WriteByteLog)
+                {
+                    logger.Info($"ID = {idClient} (2) PrintClient.ReadClient after .GetStream().Read to document {swcs.ElapsedMilliseconds}");
+                }
+                client.GetStream().WriteByte(4);
+                client.GetStream().Flush();
+                if (!settings.EnablePrintPeriodReport && printDocument.Type == PrintDocument.PeriodReport) return;
+                if (!settings.EnablePrintBillList && printDocument.Type == PrintDocument.CheckList) return;
+                printServer.Print(printDocument);
+            }
+            catch (Exception e)
+            {
+                logger.Error($"Error with TCP Client", e);
+            }
+            finally
+            {
+                printServer.CountCurrentClients--;
+                printServer.DateLastClient = DateTime.Now;
+                client.Close();
+                sw1.Stop();
+                logger.Info($"PrintClient.ReadClient : {sw1.ElapsedMilliseconds} ms");
+                logger.Info($"Finish work with PrintClient with ID = {idClient} ...");
+            }
+        }
+    }
+}
