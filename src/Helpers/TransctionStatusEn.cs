@@ -1,0 +1,10 @@
+namespace ValtaRo.Helpers
+{
+    public enum TransctionStatusEn
+    {
+        Unknown,
+        NotSuccess,
+        InProgress,
+        Success
+    }
+}

@@ -1,0 +1,12 @@
+namespace ValtaRo.Models
+{
+    public enum EnumLogLevel
+    {
+        Trace,
+        Debug,
+        Info,
+        Warn,
+        Error,
+        Fatal
+    }
+}

@@ -1,0 +1,8 @@
+namespace ValtaRo.Models
+{
+    public enum FlagCancelEn
+    {
+        NoNeed,
+        Canceled
+    }
+}
