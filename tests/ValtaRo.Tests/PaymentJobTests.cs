@@ -1,4 +1,5 @@
 using System;
+using Resto.Front.Api;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Host;
 using ValtaRo.Helpers;
@@ -31,7 +32,8 @@ namespace ValtaRo.Tests
                 Assert.Equal(stored.PanCard, payment.Context.InfoForReports);
                 Assert.Contains("******", stored.PanCard);
 
-                // A later run knows only the order: the payment is found in SQLite and cancelled.
+                // A later run knows only the order, not as an active one: the payment is found in SQLite and cancelled.
+                PluginContext.Operations = new OperationService();
                 host.PaymentSystem.ReturnPayment(25.50m, payment.Order.Id, HostContext.Brisaro.Id, Guid.Empty, null, null, host.Printer, null, new PaymentDataContext());
 
                 Assert.Contains(PluginHost.Request("ОТМЕНА", payment.TransactionId), host.TerminalLog.ToString());

@@ -141,7 +141,7 @@ namespace ValtaRo.Services.BrisaroPayments
             if (!TryGetRow(orderId, paymentTypeId, out var row))
                 return false;
 
-            createdAtUtc = row.CreatedAtUtc;
+            createdAtUtc = DateTime.SpecifyKind(row.CreatedAtUtc, DateTimeKind.Utc);
             reconciledAtUtc = row.ReconciledAtUtc;
             data = ToStoredData(row);
 
