@@ -3,7 +3,6 @@ using Resto.Front.Api;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Host;
 using ValtaRo.Helpers;
-using ValtaRo.Models;
 using ValtaRo.Services;
 using ValtaRo.Services.BrisaroPayments;
 using Xunit;
