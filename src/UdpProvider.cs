@@ -111,8 +111,12 @@ namespace ValtaRo.Helpers
                     }
                     reqIter++;
                     
-                    // Проверяем лимит запросов ДО задержки
-                    if (reqIter > _settings.MaxCountRequest)
+                    // Проверяем лимит запросов ДО задержки, если окончательный ответ на запрос ещё не получен
+                    if (reqIter > _settings.MaxCountRequest &&
+                        (posResponseModel == null ||
+                         posResponseModel.Code == CodePosResponseEn.Busy ||
+                         posResponseModel.Code == CodePosResponseEn.InProgress ||
+                         !IterIsEqual(iter, posResponseModel.Iterator)))
                     {
                         _logger.Warn("Количество запросов превысило максимально допустимое. Статус операции неизвестен");
                         return new CommitResult() { Status = TransctionStatusEn.Unknown };

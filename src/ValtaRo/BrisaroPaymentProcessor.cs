@@ -48,8 +48,14 @@ namespace ValtaRo
                     var sp = Stopwatch.StartNew();
 
                     var printServer = new PrintServer(Settings.Default.BrisaroPrintServerPort, type, printer);
-                    result = _udpProvider.CommitOperation(type, transactionId, sum, userData);
-                    printServer.StopListen();
+                    try
+                    {
+                        result = _udpProvider.CommitOperation(type, transactionId, sum, userData);
+                    }
+                    finally
+                    {
+                        printServer.StopListen();
+                    }
 
                     sp.Stop();
 
@@ -200,6 +206,7 @@ namespace ValtaRo
 
         public void EmergencyCancelPaymentSilently(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)
         {
+            EmergencyCancelPayment(sum, orderId, paymentTypeId, transactionId, pointOfSale, cashier, printer, null, context);
         }
 
         // Вызывается при добавлении суммы тихой оплаты к счёту. Если тихая оплата не предусматривается,

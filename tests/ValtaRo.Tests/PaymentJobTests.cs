@@ -3,6 +3,7 @@ using Resto.Front.Api;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Host;
 using ValtaRo.Helpers;
+using ValtaRo.Properties;
 using ValtaRo.Services;
 using ValtaRo.Services.BrisaroPayments;
 using Xunit;
@@ -78,11 +79,13 @@ namespace ValtaRo.Tests
         }
 
         [Fact]
-        public void Return_WhenTheTerminalRefusesTheCancel_IsRetriedAsRefund()
+        public void Return_WhenTheTerminalRefusesTheCancel_IsRetriedAsRefund_FromSqliteOrTheRollbackData()
         {
             using (var host = new PluginHost())
             {
                 var payment = host.Pay(7m);
+                var unstored = host.Pay(8m);
+                var unstoredSilent = host.Pay(9m);
                 // reconciled at the terminal itself: the plug-in does not know
                 host.Terminal.Reconcile();
 
@@ -92,6 +95,14 @@ namespace ValtaRo.Tests
                 Assert.Contains(host.Operations.Notifications, n => n.Contains("вошла в сверку итогов"));
                 BrisaroPaymentDataHelper.TryDeserialize(payment.Context.RollbackData, out var stored);
                 Assert.Contains($"sum=700 userData='{stored.RollbackReference}': success", host.TerminalLog.ToString());
+
+                // no order id, so no SQLite row: the refund takes the context's rollback data
+                host.PaymentSystem.ReturnPayment(8m, null, HostContext.Brisaro.Id, unstored.TransactionId, null, null, host.Printer, null, unstored.Context);
+                host.PaymentSystem.ReturnPaymentSilently(9m, null, HostContext.Brisaro.Id, unstoredSilent.TransactionId, null, null, host.Printer, unstoredSilent.Context);
+                BrisaroPaymentDataHelper.TryDeserialize(unstored.Context.RollbackData, out stored);
+                Assert.Contains($"sum=800 userData='{stored.RollbackReference}': success", host.TerminalLog.ToString());
+                BrisaroPaymentDataHelper.TryDeserialize(unstoredSilent.Context.RollbackData, out stored);
+                Assert.Contains($"sum=900 userData='{stored.RollbackReference}': success", host.TerminalLog.ToString());
             }
         }
 
@@ -153,12 +164,26 @@ namespace ValtaRo.Tests
         }
 
         [Fact]
-        public void Failures_RefusedAndUnansweredOperationsEndInTheirMessages()
+        public void Failures_RefusedAndUnansweredOperationsEndInTheirMessages_AFinalAnswerOnTheLastAllowedRequestIsTaken()
         {
             using (var host = new PluginHost())
             {
                 var refused = Assert.Throws<PaymentActionFailedException>(() => host.Pay(0m));
                 Assert.Equal("Операция не выполнена", refused.Message);
+
+                // in progress on the first request, the success on the second and last allowed one
+                Settings.Default["MaxCountRequest"] = 1;
+                Settings.Default["BrisaroRequestDelay"] = 1000;
+                try
+                {
+                    var payment = host.Pay(2m);
+                    Assert.Contains(PluginHost.Request("ОПЛАТА", payment.TransactionId) + " sum=200 userData='': success", host.TerminalLog.ToString());
+                }
+                finally
+                {
+                    Settings.Default["MaxCountRequest"] = 80;
+                    Settings.Default["BrisaroRequestDelay"] = 20;
+                }
 
                 host.Terminal.Dispose();
                 var unanswered = Assert.Throws<PaymentActionFailedException>(() => host.Pay(1m));

@@ -368,6 +368,12 @@ namespace ValtaRo.Services
             {
                 ExecuteReturnWithStrategy(sum, storedData, createdAtUtc, reconciledAtUtc, printer, "ReturnPayment");
             }
+            else if (BrisaroPaymentDataHelper.TryDeserialize(context?.GetRollbackData(), out storedData))
+            {
+                // Строки в БД нет — отмена найденной транзакции, при отказе возврат по rollback-данным.
+                storedData.TransactionId = transactionId;
+                ExecuteReturnWithStrategy(sum, storedData, null, null, printer, "ReturnPayment");
+            }
             else
             {
                 // Fallback для старых платежей — пробуем как отмену транзакции (0x04).
@@ -501,6 +507,12 @@ namespace ValtaRo.Services
             if (orderId.HasValue && _paymentRepository.TryGetStoredData(orderId.Value, paymentTypeId, out var storedData, out var createdAtUtc, out var reconciledAtUtc))
             {
                 ExecuteReturnWithStrategy(sum, storedData, createdAtUtc, reconciledAtUtc, printer, "ReturnPaymentSilently");
+            }
+            else if (BrisaroPaymentDataHelper.TryDeserialize(context?.GetRollbackData(), out storedData))
+            {
+                // Строки в БД нет — отмена найденной транзакции, при отказе возврат по rollback-данным.
+                storedData.TransactionId = transactionId;
+                ExecuteReturnWithStrategy(sum, storedData, null, null, printer, "ReturnPaymentSilently");
             }
             else
             {
