@@ -41,14 +41,14 @@ namespace ValtaRo.Helpers
                 if (count > 1)
                 {
                     printDocument.Buffer += win1251.GetString(byteArray, 1,
-                        byteArray[count - 1] != 4 ? count - 1 : count - 2);
+                        byteArray[count - 1] != PrintDocument.EndOfTransmission ? count - 1 : count - 2);
                 }
                 if (settings.WriteByteLog)
                 {
                     logger.Info($"ID = {idClient} buffer(1) {count} = {BitConverter.ToString(byteArray).Replace("-", "")}");
                 }
                 swcs.Stop();
-                client.GetStream().WriteByte(4);
+                client.GetStream().WriteByte(PrintDocument.EndOfTransmission);
                 client.GetStream().Flush();
 
                 if (settings.WriteByteLog)
@@ -64,7 +64,7 @@ namespace ValtaRo.Helpers
                 {
                     var byteArray1 = BrisaroPaymentExtension.TrimTailingZeros(buffer2);
                     printDocument.Buffer += win1251.GetString(byteArray1, 0,
-                        byteArray1[count - 1] != 4 ? count : count - 1);
+                        byteArray1[count - 1] != PrintDocument.EndOfTransmission ? count : count - 1);
                     if (settings.WriteByteLog)
                     {
                         logger.Info($"ID = {idClient} buffer(2) {count} = {BitConverter.ToString(byteArray1).Replace("-", "")}");
@@ -75,7 +75,7 @@ namespace ValtaRo.Helpers
                 {
                     logger.Info($"ID = {idClient} (2) PrintClient.ReadClient after .GetStream().Read to document {swcs.ElapsedMilliseconds}");
                 }
-                client.GetStream().WriteByte(4);
+                client.GetStream().WriteByte(PrintDocument.EndOfTransmission);
                 client.GetStream().Flush();
                 if (!settings.EnablePrintPeriodReport && printDocument.Type == PrintDocument.PeriodReport) return;
                 if (!settings.EnablePrintBillList && printDocument.Type == PrintDocument.CheckList) return;
