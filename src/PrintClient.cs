@@ -13,7 +13,7 @@ namespace ValtaRo.Helpers
 
         public static void ReadClient(TcpClient client, PrintServer printServer)
         {
-            var sw1 = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             var logger = printServer.GetLogger();
             var settings = printServer.Settings;
             logger.Info("Start watch PrintClient.ReadClient");
@@ -23,16 +23,16 @@ namespace ValtaRo.Helpers
                 logger.Info($"Start work with PrintClient with ID = {idClient} ...");
                 printServer.DateLastClient = DateTime.Now;
                 printServer.CountCurrentClients++;
-                var buffer2 = new byte[SizeBuffer];
+                var buffer = new byte[SizeBuffer];
                 var win1251 =
                     Encoding.GetEncoding("windows-1251");
                 if (settings.WriteByteLog)
                 {
                     logger.Info($"ID = {idClient} (1) Start watch PrintClient.ReadClient before .GetStream().Read to document");
                 }
-                var swcs = Stopwatch.StartNew();
-                var count = client.GetStream().Read(buffer2, 0, buffer2.Length);
-                var byteArray = BrisaroPaymentExtension.TrimTailingZeros(buffer2);
+                var readStopwatch = Stopwatch.StartNew();
+                var count = client.GetStream().Read(buffer, 0, buffer.Length);
+                var byteArray = BrisaroPaymentExtension.TrimTailingZeros(buffer);
                 var printDocument = new PrintDocument
                 {
                     Type = byteArray[0],
@@ -47,33 +47,33 @@ namespace ValtaRo.Helpers
                 {
                     logger.Info($"ID = {idClient} buffer(1) {count} = {BitConverter.ToString(byteArray).Replace("-", "")}");
                 }
-                swcs.Stop();
+                readStopwatch.Stop();
                 client.GetStream().WriteByte(PrintDocument.EndOfTransmission);
                 client.GetStream().Flush();
 
                 if (settings.WriteByteLog)
                 {
-                    logger.Info($"ID = {idClient} buffer(1) PrintClient.ReadClient after .GetStream().Read to document {swcs.ElapsedMilliseconds}");
+                    logger.Info($"ID = {idClient} buffer(1) PrintClient.ReadClient after .GetStream().Read to document {readStopwatch.ElapsedMilliseconds}");
                 }
                 if (settings.WriteByteLog)
                 {
                     logger.Info($"ID = {idClient} (2) Start watch PrintClient.ReadClient before .GetStream().Read to document");
                 }
-                swcs = Stopwatch.StartNew();
-                while ((count = client.GetStream().Read(buffer2, 0, buffer2.Length)) > 0)
+                readStopwatch = Stopwatch.StartNew();
+                while ((count = client.GetStream().Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    var byteArray1 = BrisaroPaymentExtension.TrimTailingZeros(buffer2);
-                    printDocument.Buffer += win1251.GetString(byteArray1, 0,
-                        byteArray1[count - 1] != PrintDocument.EndOfTransmission ? count : count - 1);
+                    var nextByteArray = BrisaroPaymentExtension.TrimTailingZeros(buffer);
+                    printDocument.Buffer += win1251.GetString(nextByteArray, 0,
+                        nextByteArray[count - 1] != PrintDocument.EndOfTransmission ? count : count - 1);
                     if (settings.WriteByteLog)
                     {
-                        logger.Info($"ID = {idClient} buffer(2) {count} = {BitConverter.ToString(byteArray1).Replace("-", "")}");
+                        logger.Info($"ID = {idClient} buffer(2) {count} = {BitConverter.ToString(nextByteArray).Replace("-", "")}");
                     }
                 }
-                swcs.Stop();
+                readStopwatch.Stop();
                 if (settings.WriteByteLog)
                 {
-                    logger.Info($"ID = {idClient} (2) PrintClient.ReadClient after .GetStream().Read to document {swcs.ElapsedMilliseconds}");
+                    logger.Info($"ID = {idClient} (2) PrintClient.ReadClient after .GetStream().Read to document {readStopwatch.ElapsedMilliseconds}");
                 }
                 client.GetStream().WriteByte(PrintDocument.EndOfTransmission);
                 client.GetStream().Flush();
@@ -90,8 +90,8 @@ namespace ValtaRo.Helpers
                 printServer.CountCurrentClients--;
                 printServer.DateLastClient = DateTime.Now;
                 client.Close();
-                sw1.Stop();
-                logger.Info($"PrintClient.ReadClient : {sw1.ElapsedMilliseconds} ms");
+                stopwatch.Stop();
+                logger.Info($"PrintClient.ReadClient : {stopwatch.ElapsedMilliseconds} ms");
                 logger.Info($"Finish work with PrintClient with ID = {idClient} ...");
             }
         }
