@@ -22,9 +22,9 @@ namespace ValtaRo.Helpers
 
         private static byte[] NextIterator()
         {
-            var response = new byte[4];
-            Rnd.NextBytes(response);
-            return response;
+            var iterator = new byte[4];
+            Rnd.NextBytes(iterator);
+            return iterator;
         }
 
         public UdpProvider(IBrisaroPluginSettings settings, IPluginLogger logger)
@@ -73,20 +73,20 @@ namespace ValtaRo.Helpers
             _logger.Info($"CommitOperation BEGIN: type = 0x{typeOperation:X2}, transactionId = {transactionId}, sum = {sum}, userDataLength = {userData?.Length ?? 0}");
             try
             {
-                var nestedIdTransaction = transactionId.ToByteArray().SubArray(0, 8);
-                var nestedByteSums = BitConverter.GetBytes(_settings.BrisaroSumRound == 0 ? Convert.ToInt32(Math.Round(sum))
+                var unBytes = transactionId.ToByteArray().SubArray(0, 8);
+                var sumBytes = BitConverter.GetBytes(_settings.BrisaroSumRound == 0 ? Convert.ToInt32(Math.Round(sum))
                     : Convert.ToInt32(Math.Round(Math.Pow(10, _settings.BrisaroSumRound) * (double)sum)));
-                var nestedByteCurrency = BitConverter.GetBytes(_settings.BrisaroCurrency);
-                var nestedByteUserData = Encoding.ASCII.GetBytes(userData).Take(100);
-                var response = nestedIdTransaction.Add(typeOperation)
-                    .Concat(nestedByteSums)
-                    .Concat(nestedByteCurrency)
-                    .Concat(nestedByteUserData)
+                var currencyBytes = BitConverter.GetBytes(_settings.BrisaroCurrency);
+                var userDataBytes = Encoding.ASCII.GetBytes(userData).Take(100);
+                var request = unBytes.Add(typeOperation)
+                    .Concat(sumBytes)
+                    .Concat(currencyBytes)
+                    .Concat(userDataBytes)
                     .ToArray();
-                var sourceMessage = response;
+                var sourceMessage = request;
                 PosResponseModel posResponseModel = null;
                 var badRequest = 0;
-                var reqIter = 0;
+                var requestCount = 0;
                 var iter = NextIterator();
                 while (badRequest <= _settings.BrisaroMaxCountBadRequest && 
                        (posResponseModel == null || 
@@ -96,10 +96,10 @@ namespace ValtaRo.Helpers
                 {
                     if (posResponseModel == null || IterIsEqual(iter, posResponseModel.Iterator))
                         iter = NextIterator();
-                    response = iter.Concat(sourceMessage).ToArray();
-                    _logger.Debug($"CommitOperation: request #{reqIter + 1}, iterator = {Convert.ToBase64String(iter)}, badRequests = {badRequest}");
+                    request = iter.Concat(sourceMessage).ToArray();
+                    _logger.Debug($"CommitOperation: request #{requestCount + 1}, iterator = {Convert.ToBase64String(iter)}, badRequests = {badRequest}");
 
-                    posResponseModel = SendByUdp(response);
+                    posResponseModel = SendByUdp(request);
                     if (posResponseModel == null)
                     {
                         badRequest++;
@@ -109,10 +109,10 @@ namespace ValtaRo.Helpers
                     {
                         _logger.Debug($"CommitOperation: response code = {posResponseModel.Code}, status = {posResponseModel.GetStatus()}");
                     }
-                    reqIter++;
+                    requestCount++;
                     
                     // Проверяем лимит запросов ДО задержки, если окончательный ответ на запрос ещё не получен
-                    if (reqIter > _settings.MaxCountRequest &&
+                    if (requestCount > _settings.MaxCountRequest &&
                         (posResponseModel == null ||
                          posResponseModel.Code == CodePosResponseEn.Busy ||
                          posResponseModel.Code == CodePosResponseEn.InProgress ||
@@ -127,7 +127,7 @@ namespace ValtaRo.Helpers
 
                 if (badRequest > _settings.BrisaroMaxCountBadRequest)
                 {
-                    _logger.Error($"Too many badRequest for transcActionId = {transactionId}");
+                    _logger.Error($"Too many badRequest for transactionId = {transactionId}");
                 }
 
                 if (posResponseModel == null)
@@ -153,7 +153,7 @@ namespace ValtaRo.Helpers
                     }
                 }
 
-                _logger.Info($"CommitOperation END: status = {result.Status}, transactionId = {transactionId}, requests = {reqIter}");
+                _logger.Info($"CommitOperation END: status = {result.Status}, transactionId = {transactionId}, requests = {requestCount}");
                 return result;
             }
             catch (Exception e)
