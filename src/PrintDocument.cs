@@ -1,5 +1,3 @@
-using System;
-
 namespace ValtaRo.Helpers
 {
     public class PrintDocument
@@ -40,7 +38,7 @@ namespace ValtaRo.Helpers
                 case RollbackReference:
                     return "ссылка на исходную операцию";
                 default:
-                    return $"неизвестно {Convert.ToInt32(Type)}";
+                    return $"неизвестно {Type}";
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -169,7 +170,7 @@ namespace ValtaRo.Helpers
                             var doc = new XElement("doc");
                             var sr = new StringReader(document.Buffer);
                             var line = sr.ReadLine();
-                            var printedLines = new System.Collections.Generic.List<string>();
+                            var printedLines = new List<string>();
                             while (line != null)
                             {
                                 line = RemoveTroublesomeCharacters(line);

@@ -67,7 +67,7 @@ namespace ValtaRo.Services
 
                     if (_settings.WriteByteLog)
                     {
-                        _logger.Info($"Elapsed time to Pay : {decimal.Round(stopwatch.ElapsedMilliseconds / (decimal)1000, 3, MidpointRounding.ToEven)} (sec)");
+                        _logger.Info($"Elapsed time to Pay : {decimal.Round(stopwatch.ElapsedMilliseconds / 1000m, 3)} (sec)");
                     }
                 }
                 else
