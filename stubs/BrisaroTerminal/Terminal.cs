@@ -1,4 +1,4 @@
-// Stand-in for the Brisaro card terminal (a device). It answers the plug-in's UDP requests (PLAN.md's protocol):
+// Stand-in for the Brisaro card terminal (a device). It answers the plug-in's UDP requests:
 // a new operation is answered "in progress" at once and run in the background, its documents are sent to the
 // POS print port over TCP, then polls get the final answer. Operations are kept in memory by UN and type.
 using System;

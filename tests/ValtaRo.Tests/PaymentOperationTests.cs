@@ -11,9 +11,9 @@ using Xunit;
 namespace ValtaRo.Tests
 {
     /// <summary>
-    /// One test a job, through the plug-in's start and the terminal stand-in.
+    /// Each operation of the payment system, through the plug-in's start and the terminal stand-in.
     /// </summary>
-    public class PaymentJobTests
+    public class PaymentOperationTests
     {
         [Fact]
         public void Pay_PrintsSlipsHandsBackRollbackDataAndIsFoundByALaterReturn()
